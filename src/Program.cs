@@ -20,8 +20,8 @@ namespace BackupBaikal
             config myconfig = JsonConvert.DeserializeObject<config>(File.ReadAllText("config.json"));
             string destinationfolder = myconfig.destinationfolder;
             destinationfolder = pathAddBackslash(destinationfolder);
-            // The trailing separator must be added first, because the drive check needs the form
-            // "X:\" in the first three characters.
+            // The trailing separator must be added first, because on Windows the drive check needs
+            // the form "X:\" in the first three characters.
             if (!IsValidPath(destinationfolder))
             {
                 Console.WriteLine("Wrong Destinationfolder format. Please Check config.json.");
@@ -167,16 +167,18 @@ namespace BackupBaikal
             // Expects a trailing separator already appended; "C:" alone is too short and fails.
             if (path.Length < 3) return false;
            
-            Regex driveCheck = new Regex(@"^[a-zA-Z]:\\$");
+            // Where the separator is '/', a path rooted at "/" passes as the drive does on Windows.
+            bool slashRooted = Path.DirectorySeparatorChar == '/';
+            Regex driveCheck = new Regex(slashRooted ? "^/" : @"^[a-zA-Z]:\\$");
            
-            // Only drive-rooted paths such as "C:\" pass; UNC paths and relative paths are
-            // rejected.
+            // Only drive-rooted paths such as "C:\" pass (on Windows); UNC paths and relative paths
+            // are rejected.
             if (!driveCheck.IsMatch(path.Substring(0, 3))) return false;
             
             string strTheseAreInvalidFileNameChars = new string(Path.GetInvalidPathChars());
-            // Colon and slash are added so only the first three characters may contain them, which
-            // rejects forward slashes anywhere after the drive.
-            strTheseAreInvalidFileNameChars += @":/?*" + "\"";
+            // Colon and, on Windows, slash are added so only the first three characters may contain
+            // them, which rejects forward slashes anywhere after the drive.
+            strTheseAreInvalidFileNameChars += (slashRooted ? ":" : ":/") + @"?*" + "\"";
             Regex containsABadCharacter = new Regex("[" + Regex.Escape(strTheseAreInvalidFileNameChars) + "]");
             // Checks only the text after "X:\", where the drive colon is excluded.
             if (containsABadCharacter.IsMatch(path.Substring(3, path.Length - 3))) return false;
