@@ -109,7 +109,7 @@ namespace BackupBaikal
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                StringBuilder result = new StringBuilder();
+                MemoryStream result = new MemoryStream();
                 Byte[] readBuff = new Byte[8192];
                 HttpWebRequest actReq = (HttpWebRequest)WebRequest.Create(aUrl);
                 actReq.Credentials = new NetworkCredential(aUser, aPassword);
@@ -117,21 +117,19 @@ namespace BackupBaikal
                 // into a null result.
                 Stream actReqStream = ((HttpWebResponse)actReq.GetResponse()).GetResponseStream();
 
-                string partialResult = null;
                 int actCount = 0;
                 do
                 {
                     actCount = actReqStream.Read(readBuff, 0, readBuff.Length);
                     if (actCount != 0)
                     {
-                        // Bytes are decoded per 8192-byte chunk as ASCII, so any non-ASCII byte in
-                        // the calendar or vCard data is replaced.
-                        partialResult = Encoding.ASCII.GetString(readBuff, 0, actCount);
-                        result.Append(partialResult);
+                        result.Write(readBuff, 0, actCount);
                     }
                 } while (actCount > 0);
 
-                return result.ToString();
+                // The whole response is decoded at once, so a character split across two reads
+                // stays whole; iCalendar and vCard text is UTF-8.
+                return Encoding.UTF8.GetString(result.ToArray());
             }
             catch (Exception e)
             {
