@@ -32,10 +32,12 @@ namespace BackupBaikal.Tests
             server.StandardOutput.ReadLine();
             DestinationFolder = Path.Combine(tempFolder, "missing", "backup");
             // The wrong password comes first, so the entries after it show that the run goes on.
-            Output = Run(DestinationFolder,
-                entry("calendars/alice/personal", "alice", "alicepass", "alice") + "," + entry("calendars/bob/work", "bob", "bobpass", "bob"),
-                entry("addressbooks/bob/contacts", "bob", "wrong", "intruder") + ","
-                + entry("addressbooks/alice/contacts", "alice", "alicepass", "alice") + "," + entry("addressbooks/bob/contacts", "bob", "bobpass", "bob")).output;
+            string calendars = entry("calendars/alice/personal", "alice", "alicepass", "alice") + ","
+                + entry("calendars/bob/work", "bob", "bobpass", "bob");
+            string contacts = entry("addressbooks/bob/contacts", "bob", "wrong", "intruder") + ","
+                + entry("addressbooks/alice/contacts", "alice", "alicepass", "alice") + ","
+                + entry("addressbooks/bob/contacts", "bob", "bobpass", "bob");
+            Output = Run(DestinationFolder, calendars, contacts).output;
         }
 
         /// <summary>
