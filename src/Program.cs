@@ -30,8 +30,8 @@ namespace BackupBaikal
             }
 
 
-            // A missing "calendars" list in config.json leaves this null and the loop throws.
-            for (int i = 0; i < myconfig.calendars.Count; i++)
+            // A list missing from config.json stays null and counts as empty.
+            for (int i = 0; i < (myconfig.calendars?.Count ?? 0); i++)
             {
                 Console.WriteLine("Start fetching calendars of " + myconfig.calendars[i].name);
                 getCalendar(myconfig.calendars[i].url, myconfig.calendars[i].user, 
@@ -39,7 +39,7 @@ namespace BackupBaikal
                 Console.WriteLine("Stopped fetching calendars of "+ myconfig.calendars[i].name);
             }
 
-            for (int i = 0; i < myconfig.contacts.Count; i++)
+            for (int i = 0; i < (myconfig.contacts?.Count ?? 0); i++)
             {
                 Console.WriteLine("Start fetching contacts of " + myconfig.contacts[i].name);
                 getContacts(myconfig.contacts[i].url, myconfig.contacts[i].user, 

@@ -41,15 +41,16 @@ namespace BackupBaikal.Tests
         }
 
         /// <summary>
-        /// Runs the program in a new working folder with a config.json of these lists
+        /// Runs the program in a new working folder with a config.json of these lists; a null list is left out
         /// </summary>
         public static (int exitCode, string output) Run(string aDestinationFolder, string aCalendars, string aContacts)
         {
             string workFolder = Directory.CreateTempSubdirectory().FullName;
+            string list(string aName, string aEntries) => aEntries == null ? "" : ", \"" + aName + "\": [" + aEntries + "]";
             try
             {
                 File.WriteAllText(Path.Combine(workFolder, "config.json"), "{ \"destinationfolder\": \"" + aDestinationFolder
-                    + "\", \"calendars\": [" + aCalendars + "], \"contacts\": [" + aContacts + "] }");
+                    + "\"" + list("calendars", aCalendars) + list("contacts", aContacts) + " }");
                 using Process program = start(Path.Combine(AppContext.BaseDirectory, "BackupBaikal.dll"), workFolder);
                 string output = program.StandardOutput.ReadToEnd();
                 program.WaitForExit();
@@ -123,6 +124,14 @@ namespace BackupBaikal.Tests
             Assert.Equal(1, exitCode);
             Assert.Contains("Wrong Destinationfolder format", output);
             Assert.DoesNotContain("Start fetching", output);
+        }
+
+        [Fact]
+        public void MissingListsCountAsEmpty()
+        {
+            (int exitCode, string output) = BackupRun.Run(run.DestinationFolder, null, null);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Program stop", output);
         }
 
         private void assertSaved(string aSuffix, string aServerFile)
