@@ -115,7 +115,7 @@ namespace BackupBaikal
                 actReq.Credentials = new NetworkCredential(aUser, aPassword);
                 // A non-success HTTP status throws a WebException, which the catch below turns
                 // into a null result.
-                using Stream actReqStream = ((HttpWebResponse)actReq.GetResponse()).GetResponseStream();
+                using Stream actReqStream = actReq.GetResponse().GetResponseStream();
 
                 int actCount = 0;
                 do
